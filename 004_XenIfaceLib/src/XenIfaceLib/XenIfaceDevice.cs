@@ -79,6 +79,18 @@ namespace XenIfaceLib
         }
 
         /// <summary>
+        /// Counts the VM's suspends; a change means it was resumed. Zero when the call fails.
+        /// </summary>
+        public uint SuspendCount
+        {
+            get
+            {
+                byte[] count = Control(0x830, new byte[0], 4);
+                return count == null || count.Length < 4 ? 0 : BitConverter.ToUInt32(count, 0);
+            }
+        }
+
+        /// <summary>
         /// Adds a watch that signals evt; returns the device's context for it, or null.
         /// </summary>
         internal byte[] AddWatch(string name, nint evt)
