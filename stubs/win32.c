@@ -1,14 +1,7 @@
 /*
- * Stand-in for the store interface device and for the Win32 DLLs that the suite calls, so that
- * it runs on Linux under Mono. Built as one library that is reached as libsetupapi.so,
- * libkernel32.so, libuser32.so, libadvapi32.so and libnetapi32.so; it holds only the functions
- * that the code calls.
- *
- * The device lives in the directory named by XENIFACE_STUB_DIR and is present while that
- * directory exists and holds no "unplugged" marker. Each key is a folder under store/ with its
- * value in a file ".v" inside it, so every process sees the same store. Log lines go to "log",
- * the suspend count is read from "suspend", and what the host-changing calls were asked is
- * recorded in files under host/.
+ * Stand-in for the store interface device and the Win32 calls that the suite makes. The device is
+ * the directory XENIFACE_STUB_DIR while it holds no "unplugged" marker: keys are folders under
+ * store/ with values in ".v"; "log", "suspend" and host/ hold the rest.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -23,90 +16,64 @@
 #include <sys/time.h>
 #include <unistd.h>
 
-#define HOME "/local/domain/1/"
-#define MAX_HANDLES 256
-#define ERROR_FILE_NOT_FOUND 2
-#define ERROR_INVALID_HANDLE 6
-#define ERROR_NO_MORE_ITEMS 259
-#define WAIT_TIMEOUT 0x102
-#define WAIT_FAILED 0xFFFFFFFF
-#define DBT_DEVICEARRIVAL 0x8000
-#define DBT_DEVICEQUERYREMOVE 0x8001
-#define DBT_DEVTYP_DEVICEINTERFACE 5
-#define DBT_DEVTYP_HANDLE 6
-#define SERVICE_CONTROL_DEVICEEVENT 0x0B
+#define MAX 256
+#define NOT_FOUND 2
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 static const GUID xeniface = { 0xb2cfb085, 0xaa5e, 0x47e1, { 0x8b, 0xf7, 0x97, 0x93, 0xf3, 0x15, 0x45, 0x65 } };
 
-enum kind { FREE, EVENT, DEVICE, WATCH, NOTIFY, DEVINFO };
+enum kind { FREE, EVENT, DEVICE, WATCH, NOTIFY };
 
-/* One table for every object that the code holds a handle to; a handle is its index + 0x100. */
-static struct object
-{
+/* Each object that the code holds a handle to, whose handle is its index + 0x100. */
+static struct object {
     enum kind kind;
-    int signalled, manual;
+    int signalled;
     char path[512];
     uint64_t hash;
     intptr_t event, target;
-} objects[MAX_HANDLES];
+} objects[MAX];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
-struct broadcast_handle { uint32_t size, type, reserved; intptr_t handle, notify; GUID event; uint32_t offset; char data[2]; };
+struct broadcast_handle { uint32_t size, type, reserved; intptr_t handle; };
 struct broadcast_interface { uint32_t size, type, reserved; GUID guid; char name[256]; };
-typedef uint32_t (*handler_ex)(uint32_t control, uint32_t type, void *data, void *context);
-static handler_ex service_handler;
+struct device_event { uint32_t type; struct broadcast_handle handle; struct broadcast_interface interface; };
+static uint32_t (*service_handler)(uint32_t control, uint32_t type, void *data, void *context);
 static void *service_context;
 
-static const char *stub_dir(void)
-{
-    const char *dir = getenv("XENIFACE_STUB_DIR");
-    return dir ? dir : "";
-}
+static const char *stub_dir(void) { return getenv("XENIFACE_STUB_DIR") ? getenv("XENIFACE_STUB_DIR") : ""; }
 
 static int exists(const char *dir, const char *name)
 {
     char path[1024];
-    snprintf(path, sizeof path, "%s/%s", dir, name);
-    return access(path, F_OK) == 0;
-}
-
-static int present(void)
-{
-    return stub_dir()[0] && exists(stub_dir(), ".") && !exists(stub_dir(), "unplugged");
+    return snprintf(path, sizeof path, "%s/%s", dir, name) && access(path, F_OK) == 0;
 }
 
 static intptr_t add_object(enum kind kind, const char *path)
 {
+    intptr_t handle = -1;
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_HANDLES; i++)
-    {
-        if (objects[i].kind == FREE)
-        {
+    for (int i = 0; i < MAX && handle < 0; i++) {
+        if (objects[i].kind == FREE) {
             memset(&objects[i], 0, sizeof objects[i]);
             objects[i].kind = kind;
-            snprintf(objects[i].path, sizeof objects[i].path, "%s", path ? path : "");
-            pthread_mutex_unlock(&lock);
-            return i + 0x100;
+            snprintf(objects[i].path, sizeof objects[i].path, "%s", path);
+            handle = i + 0x100;
         }
     }
     pthread_mutex_unlock(&lock);
-    return -1;
+    return handle;
 }
 
 static struct object *get_object(intptr_t handle, enum kind kind)
 {
     intptr_t i = handle - 0x100;
-    if (i < 0 || i >= MAX_HANDLES || objects[i].kind != kind)
-        return NULL;
-    return &objects[i];
+    return i >= 0 && i < MAX && objects[i].kind == kind ? &objects[i] : NULL;
 }
 
 static void write_file(const char *path, const char *text, const char *mode)
 {
     FILE *f = fopen(path, mode);
-    if (f)
-    {
+    if (f) {
         fputs(text, f);
         fclose(f);
     }
@@ -117,32 +84,16 @@ static size_t read_file(const char *path, char *buffer, size_t size)
     FILE *f = fopen(path, "r");
     size_t n = f ? fread(buffer, 1, size - 1, f) : 0;
     buffer[n] = 0;
-    if (f)
-        fclose(f);
-    return n;
+    return f && fclose(f) ? 0 : n;
 }
 
-static void make_dirs(char *path)
+/* Records what a host-changing call was asked in host/<name>. */
+static int record(const char *name, const char *text)
 {
-    for (char *p = path + 1; *p; p++)
-    {
-        if (*p == '/')
-        {
-            *p = 0;
-            mkdir(path, 0777);
-            *p = '/';
-        }
-    }
-    mkdir(path, 0777);
-}
-
-/* Keys that begin with "/" are absolute; others are relative to the VM's home. */
-static void node_path(char *out, size_t size, const char *dir, const char *key)
-{
-    snprintf(out, size, "%s/store%s%s", dir, key[0] == '/' ? "" : HOME, key);
-    size_t n = strlen(out);
-    if (n && out[n - 1] == '/')
-        out[n - 1] = 0;
+    char path[1024];
+    mkdir(strcat(strcpy(path, stub_dir()), "/host"), 0777);
+    write_file(strcat(strcat(path, "/"), name), text, "w");
+    return 1;
 }
 
 static uint64_t fnv(uint64_t hash, const char *text, size_t n)
@@ -161,289 +112,247 @@ static uint64_t tree_hash(const char *path)
         return 0;
     snprintf(child, sizeof child, "%s/.v", path);
     uint64_t hash = fnv(14695981039346656037ULL, value, read_file(child, value, sizeof value));
-    for (struct dirent *e; (e = readdir(dir)) != NULL;)
-    {
-        if (e->d_name[0] == '.')
-            continue;
+    for (struct dirent *e; (e = readdir(dir));) {
         snprintf(child, sizeof child, "%s/%s", path, e->d_name);
-        hash += fnv(tree_hash(child), e->d_name, strlen(e->d_name));
+        if (e->d_name[0] != '.')
+            hash += fnv(tree_hash(child), e->d_name, strlen(e->d_name));
     }
     closedir(dir);
     return hash;
 }
 
-static int remove_entry(const char *path, const struct stat *st, int flag, struct FTW *ftw)
-{
-    return remove(path);
-}
+static int remove_entry(const char *path, const struct stat *st, int flag, struct FTW *ftw) { return remove(path); }
 
-static int store_call(const char *dir, uint32_t function, const char *in, char *out, uint32_t out_size, uint32_t *returned)
-{
-    char path[1024], file[1100];
-    struct timeval now;
-    if (function <= 0x803)
-    {
-        node_path(path, sizeof path, dir, in);
-        snprintf(file, sizeof file, "%s/.v", path);
-    }
-    switch (function)
-    {
-    case 0x800:
-        if (!exists(path, "."))
-            return ERROR_FILE_NOT_FOUND;
-        *returned = read_file(file, out, out_size) + 1;
-        return 0;
-    case 0x801:
-        make_dirs(path);
-        snprintf(file, sizeof file, "%s/.v%d", path, (int)getpid());
-        write_file(file, in + strlen(in) + 1, "w");
-        snprintf(path + strlen(path), sizeof path - strlen(path), "/.v");
-        return rename(file, path) ? ERROR_FILE_NOT_FOUND : 0;
-    case 0x802:
-    {
-        DIR *d = opendir(path);
-        if (!d)
-            return ERROR_FILE_NOT_FOUND;
-        uint32_t n = 0;
-        for (struct dirent *e; (e = readdir(d)) != NULL;)
-        {
-            if (e->d_name[0] != '.' && n + strlen(e->d_name) + 2 <= out_size)
-            {
-                strcpy(out + n, e->d_name);
-                n += strlen(e->d_name) + 1;
-            }
-        }
-        closedir(d);
-        out[n] = 0;
-        *returned = n + 1;
-        return 0;
-    }
-    case 0x803:
-        return nftw(path, remove_entry, 16, FTW_DEPTH | FTW_PHYS) ? ERROR_FILE_NOT_FOUND : 0;
-    case 0x830:
-        snprintf(file, sizeof file, "%s/suspend", dir);
-        read_file(file, path, sizeof path);
-        *(uint32_t *)out = (uint32_t)strtoul(path, NULL, 10);
-        *returned = 4;
-        return 0;
-    case 0x840:
-        gettimeofday(&now, NULL);
-        *(uint64_t *)out = ((uint64_t)now.tv_sec + 11644473600ULL) * 10000000ULL + now.tv_usec * 10ULL;
-        out[8] = 0;
-        *returned = 12;
-        return 0;
-    case 0x84F:
-        snprintf(file, sizeof file, "%s/log", dir);
-        snprintf(path, sizeof path, "%s\n", in);
-        write_file(file, path, "a");
-        return 0;
-    }
-    return ERROR_INVALID_HANDLE;
-}
-
-/* Watch input {char *Path; ULONG PathLength; HANDLE Event}; output and removal input {Context}. */
-struct watch_in { const char *path; uint32_t length; intptr_t event; };
-
-int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t in_size, void *out, uint32_t out_size,
+/*
+ * The store's control codes: read 0x800, write 0x801, directory 0x802, remove 0x803, add and
+ * remove watch 0x805 and 0x806, suspend count 0x830, wall clock 0x840 and log 0x84F. Keys that
+ * begin with "/" are absolute, others relative to the VM's home.
+ */
+int DeviceIoControl(intptr_t handle, uint32_t code, char *in, uint32_t in_size, char *out, uint32_t size,
                     uint32_t *returned, void *overlapped)
 {
     struct object *device = get_object(handle, DEVICE);
     uint32_t function = (code >> 2) & 0xFFF;
+    char path[1024], file[1100];
+    DIR *d;
+    struct timeval now;
     *returned = 0;
+    errno = NOT_FOUND;
     if (!device)
-    {
-        errno = ERROR_INVALID_HANDLE;
         return 0;
-    }
-    if (function == 0x805)
-    {
-        struct watch_in *w = in;
-        char path[1024];
-        node_path(path, sizeof path, device->path, w->path);
+    /* The add-watch input is {char *Path; ULONG PathLength; HANDLE Event}. */
+    const char *key = function == 0x805 ? *(char **)in : function <= 0x803 ? in : "";
+    snprintf(path, sizeof path, "%s/store%s%s", device->path, key[0] == '/' ? "" : "/local/domain/1/", key);
+    snprintf(file, sizeof file, "%s/.v", path);
+    if (function == 0x800 && exists(path, ".")) {
+        *returned = read_file(file, out, size) + 1;
+    } else if (function == 0x801) {
+        for (char *p = path + 1; *p; p++) {
+            if (*p == '/') {
+                *p = 0;
+                mkdir(path, 0777);
+                *p = '/';
+            }
+        }
+        mkdir(path, 0777);
+        snprintf(path + strlen(path), 64, "/.v%d", (int)getpid());
+        write_file(path, in + strlen(in) + 1, "w");
+        rename(path, file);
+    } else if (function == 0x802 && (d = opendir(path))) {
+        for (struct dirent *e; (e = readdir(d));) {
+            if (e->d_name[0] != '.' && *returned + strlen(e->d_name) + 2 <= size)
+                *returned += sprintf(out + *returned, "%s", e->d_name) + 1;
+        }
+        closedir(d);
+        out[(*returned)++] = 0;
+    } else if (function == 0x803) {
+        return nftw(path, remove_entry, 16, FTW_DEPTH | FTW_PHYS) == 0;
+    } else if (function == 0x805) {
         intptr_t context = add_object(WATCH, path);
-        pthread_mutex_lock(&lock);
-        struct object *watch = get_object(context, WATCH);
-        struct object *event = get_object(w->event, EVENT);
-        watch->event = w->event;
-        watch->hash = tree_hash(path);
-        if (event)
-            event->signalled = 1;
-        pthread_mutex_unlock(&lock);
+        get_object(context, WATCH)->event = ((intptr_t *)in)[2];
+        /* No subtree hashes to 1, so the watch fires on the next wait. */
+        get_object(context, WATCH)->hash = 1;
         *(intptr_t *)out = context;
         *returned = sizeof context;
-        return 1;
+    } else if (function == 0x806 && get_object(*(intptr_t *)in, WATCH)) {
+        get_object(*(intptr_t *)in, WATCH)->kind = FREE;
+    } else if (function == 0x830) {
+        snprintf(file, sizeof file, "%s/suspend", device->path);
+        read_file(file, path, sizeof path);
+        *(uint32_t *)out = strtoul(path, NULL, 10);
+        *returned = 4;
+    } else if (function == 0x840) {
+        gettimeofday(&now, NULL);
+        *(uint64_t *)out = ((uint64_t)now.tv_sec + 11644473600ULL) * 10000000ULL + now.tv_usec * 10ULL;
+        out[8] = 0;
+        *returned = 12;
+    } else if (function == 0x84F) {
+        snprintf(file, sizeof file, "%s/log", device->path);
+        write_file(file, in, "a");
+        write_file(file, "\n", "a");
+    } else {
+        return 0;
     }
-    if (function == 0x806)
-    {
-        struct object *watch = get_object(*(intptr_t *)in, WATCH);
-        if (watch)
-            watch->kind = FREE;
-        return watch != NULL;
-    }
-    int error = store_call(device->path, function, in, out, out_size, returned);
-    errno = error;
-    return error == 0;
+    return 1;
 }
 
 intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *security, uint32_t disposition,
                     uint32_t flags, intptr_t template)
 {
-    if (!present() || strcmp(name, stub_dir()) != 0)
-    {
-        errno = ERROR_FILE_NOT_FOUND;
-        return -1;
-    }
-    return add_object(DEVICE, name);
+    errno = NOT_FOUND;
+    return strcmp(name, stub_dir()) == 0 && exists(name, ".") && !exists(name, "unplugged") ? add_object(DEVICE, name) : -1;
 }
 
 int CloseHandle(intptr_t handle)
 {
     intptr_t i = handle - 0x100;
-    if (i < 0 || i >= MAX_HANDLES || objects[i].kind == FREE)
+    if (i < 0 || i >= MAX || objects[i].kind == FREE)
         return 0;
     objects[i].kind = FREE;
     return 1;
 }
 
-intptr_t CreateEvent(void *security, int manual, int initial, const char *name)
-{
-    intptr_t handle = add_object(EVENT, NULL);
-    struct object *event = get_object(handle, EVENT);
-    event->manual = manual;
-    event->signalled = initial;
-    return handle;
-}
+/* Events are auto-reset and start unsignalled, as the code makes them. */
+intptr_t CreateEvent(void *security, int manual, int initial, const char *name) { return add_object(EVENT, ""); }
 
-/* Signals the event of each watch whose subtree changed since it was last seen, by any process. */
-static void poll_watches(void)
-{
-    for (int i = 0; i < MAX_HANDLES; i++)
-    {
-        if (objects[i].kind != WATCH)
-            continue;
-        uint64_t hash = tree_hash(objects[i].path);
-        struct object *event = get_object(objects[i].event, EVENT);
-        if (hash != objects[i].hash && event)
-            event->signalled = 1;
-        objects[i].hash = hash;
-    }
-}
-
+/* Polls every 50 ms, signalling the event of each watch whose subtree any process changed. */
 uint32_t WaitForMultipleObjects(uint32_t count, const intptr_t *handles, int wait_all, uint32_t milliseconds)
 {
-    for (uint32_t waited = 0;; waited += 50)
-    {
+    for (uint32_t waited = 0; count; waited += 50) {
         pthread_mutex_lock(&lock);
-        poll_watches();
-        for (uint32_t i = 0; i < count; i++)
-        {
+        for (int i = 0; i < MAX; i++) {
+            uint64_t hash = objects[i].kind == WATCH ? tree_hash(objects[i].path) : 0;
+            struct object *event = get_object(objects[i].event, EVENT);
+            if (hash != objects[i].hash && event)
+                event->signalled = 1;
+            objects[i].hash = hash;
+        }
+        for (uint32_t i = 0; i < count; i++) {
             struct object *event = get_object(handles[i], EVENT);
-            if (!event || event->signalled)
-            {
-                if (event && !event->manual)
+            if (!event || event->signalled) {
+                if (event)
                     event->signalled = 0;
                 pthread_mutex_unlock(&lock);
-                return event ? i : WAIT_FAILED;
+                return event ? i : 0xFFFFFFFF;
             }
         }
         pthread_mutex_unlock(&lock);
-        if (count == 0)
-            return WAIT_FAILED;
         if (milliseconds != 0xFFFFFFFF && waited >= milliseconds)
-            return WAIT_TIMEOUT;
+            return 0x102;
         usleep(50000);
     }
+    return 0xFFFFFFFF;
 }
 
+/* The device set is 1 while the device is present, else 2. */
 intptr_t SetupDiGetClassDevs(const GUID *guid, void *enumerator, intptr_t parent, uint32_t flags)
 {
-    intptr_t set = add_object(DEVINFO, NULL);
-    get_object(set, DEVINFO)->signalled = memcmp(guid, &xeniface, sizeof xeniface) == 0 && present();
-    return set;
+    return memcmp(guid, &xeniface, sizeof xeniface) == 0 && exists(stub_dir(), ".") && !exists(stub_dir(), "unplugged") ? 1 : 2;
 }
 
-struct interface_data { uint32_t size; GUID guid; uint32_t flags; uintptr_t reserved; };
-
-int SetupDiEnumDeviceInterfaces(intptr_t set, void *info, const GUID *guid, uint32_t index, struct interface_data *data)
+int SetupDiEnumDeviceInterfaces(intptr_t set, void *info, const GUID *guid, uint32_t index, uint32_t *data)
 {
-    struct object *devices = get_object(set, DEVINFO);
-    if (!devices || !devices->signalled || index > 0)
-    {
-        errno = ERROR_NO_MORE_ITEMS;
-        return 0;
-    }
-    data->guid = *guid;
-    data->flags = 1;
-    return 1;
+    errno = 259;
+    memcpy(data + 1, guid, sizeof *guid);
+    return set == 1 && index == 0;
 }
 
-int SetupDiGetDeviceInterfaceDetail(intptr_t set, struct interface_data *data, char *detail, uint32_t size,
-                                    uint32_t *required, void *info)
+int SetupDiGetDeviceInterfaceDetail(intptr_t set, void *data, char *detail, uint32_t size, void *required, void *info)
 {
-    snprintf(detail + 4, size - 4, "%s", stub_dir());
-    return 1;
+    return snprintf(detail + 4, size - 4, "%s", stub_dir()) > 0;
 }
 
-int SetupDiDestroyDeviceInfoList(intptr_t set)
-{
-    return CloseHandle(set);
-}
+int SetupDiDestroyDeviceInfoList(intptr_t set) { return 1; }
 
 intptr_t RegisterDeviceNotification(intptr_t recipient, struct broadcast_handle *filter, uint32_t flags)
 {
-    intptr_t notify = add_object(NOTIFY, NULL);
-    get_object(notify, NOTIFY)->target = filter->type == DBT_DEVTYP_HANDLE ? filter->handle : 0;
+    intptr_t notify = add_object(NOTIFY, "");
+    get_object(notify, NOTIFY)->target = filter->type == 6 ? filter->handle : 0;
     return notify;
 }
 
-uint32_t UnregisterDeviceNotification(intptr_t notify)
+uint32_t UnregisterDeviceNotification(intptr_t notify) { return get_object(notify, NOTIFY) && CloseHandle(notify); }
+
+static void *deliver(void *argument)
 {
-    return get_object(notify, NOTIFY) ? CloseHandle(notify) : 0;
+    struct device_event *e = argument;
+    service_handler(0x0B, e->type, e->type == 0x8000 ? (void *)&e->interface : (void *)&e->handle, service_context);
+    return NULL;
 }
 
 /*
- * Sends the registered service handler the device events that Windows would send when the
- * "unplugged" marker is created (query-remove of each registered handle) or removed (arrival
- * of the interface, when the interface class is registered).
+ * Sends the service handler the device events that Windows would: query-remove (0x8001) of each
+ * registered handle when the "unplugged" marker is created, arrival (0x8000) of the interface
+ * when it is removed. Each goes on a thread of its own that then ends, so that the runtime that
+ * the handler runs in need not wait for it when it exits.
  */
 static void *watch_marker(void *unused)
 {
-    for (int was = 0;; usleep(100000))
-    {
-        int now = exists(stub_dir(), "unplugged");
-        intptr_t targets[MAX_HANDLES];
-        int n = 0, interface = 0;
+    static struct device_event events[MAX];
+    for (int was = 0;; usleep(100000)) {
+        int now = exists(stub_dir(), "unplugged"), n = 0;
+        pthread_t thread;
         pthread_mutex_lock(&lock);
-        for (int i = 0; i < MAX_HANDLES; i++)
-        {
-            if (objects[i].kind == NOTIFY && objects[i].target)
-                targets[n++] = objects[i].target;
-            interface |= objects[i].kind == NOTIFY && !objects[i].target;
+        for (int i = 0; i < MAX && now && !was; i++) {
+            if (objects[i].kind == NOTIFY && objects[i].target) {
+                events[n].type = 0x8001;
+                events[n++].handle = (struct broadcast_handle){ sizeof(struct broadcast_handle), 6, 0, objects[i].target };
+            }
         }
         pthread_mutex_unlock(&lock);
-        for (int i = 0; now && !was && i < n; i++)
-        {
-            struct broadcast_handle b = { sizeof b, DBT_DEVTYP_HANDLE, 0, targets[i] };
-            service_handler(SERVICE_CONTROL_DEVICEEVENT, DBT_DEVICEQUERYREMOVE, &b, service_context);
+        if (!now && was) {
+            events[n].type = 0x8000;
+            events[n].interface = (struct broadcast_interface){ sizeof(struct broadcast_interface), 5, 0, xeniface };
+            snprintf(events[n++].interface.name, 256, "%s", stub_dir());
         }
-        if (!now && was && interface)
-        {
-            struct broadcast_interface b = { sizeof b, DBT_DEVTYP_DEVICEINTERFACE, 0, xeniface };
-            snprintf(b.name, sizeof b.name, "%s", stub_dir());
-            service_handler(SERVICE_CONTROL_DEVICEEVENT, DBT_DEVICEARRIVAL, &b, service_context);
+        for (int i = 0; i < n; i++) {
+            pthread_create(&thread, NULL, deliver, &events[i]);
+            pthread_join(thread, NULL);
         }
         was = now;
     }
     return NULL;
 }
 
-intptr_t RegisterServiceCtrlHandlerEx(const char *name, handler_ex handler, void *context)
+intptr_t RegisterServiceCtrlHandlerEx(const char *name, void *handler, void *context)
 {
     pthread_t thread;
-    int first = service_handler == NULL;
+    int first = !service_handler;
     service_handler = handler;
     service_context = context;
     if (first)
         pthread_create(&thread, NULL, watch_marker, NULL);
     return 1;
 }
+
+int SetComputerNameEx(int type, const char *name) { return record("computername", name); }
+
+/* SYSTEMTIME: year, month, day of week, day, hour, minute, second, milliseconds. */
+static int record_time(const char *name, const uint16_t *t)
+{
+    char text[64];
+    snprintf(text, sizeof text, "%04u-%02u-%02u %02u:%02u:%02u.%03u", t[0], t[1], t[3], t[4], t[5], t[6], t[7]);
+    return record(name, text);
+}
+
+int SetSystemTime(const uint16_t *time) { return record_time("systemtime", time); }
+
+int SetLocalTime(const uint16_t *time) { return record_time("localtime", time); }
+
+/* The Net functions take UTF-16 strings; the domain joined is recorded, empty once unjoined. */
+uint32_t NetJoinDomain(const uint16_t *server, const uint16_t *domain, const uint16_t *ou, const uint16_t *account,
+                       const uint16_t *password, uint32_t options)
+{
+    char text[256] = "";
+    for (int i = 0; domain[i] && i < 255; i++)
+        text[i] = (char)domain[i];
+    return !record("domain", text);
+}
+
+uint32_t NetUnjoinDomain(const uint16_t *server, const uint16_t *account, const uint16_t *password, uint32_t options)
+{
+    return !record("domain", "");
+}
+
+/* No user session is at the console of this host. */
+uint32_t WTSGetActiveConsoleSessionId(void) { return 0xFFFFFFFF; }

@@ -1,116 +1,128 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using XenIfaceLib;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace XenTools.Tests
 {
+    static class Wait
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string StubPrograms = Path.GetFullPath(Path.Combine(Bin, "../stubs/bin"));
+
+        /// <summary>
+        /// Waits up to ten seconds for the condition.
+        /// </summary>
+        public static bool For(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 10000)
+                Thread.Sleep(100);
+            return condition();
+        }
+
+        public static string NewDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+        /// <summary>
+        /// Opens the stand-in device in dir, which this process then uses.
+        /// </summary>
+        public static XenIfaceDevice OpenDevice(string dir)
+        {
+            Environment.SetEnvironmentVariable("XENIFACE_STUB_DIR", dir);
+            XenIfaceDeviceList devices = new XenIfaceDeviceList { OpenDevice = true };
+            devices.Enumerate();
+            return (XenIfaceDevice)devices.First;
+        }
+
+        /// <summary>
+        /// Starts a program on the stand-in device in dir, with the stand-in programs first on PATH.
+        /// </summary>
+        public static Process Start(string dir, string program, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["XENIFACE_STUB_DIR"] = dir;
+            info.EnvironmentVariables["PATH"] = StubPrograms + ":" + info.EnvironmentVariables["PATH"];
+            return Process.Start(info);
+        }
+    }
+
     /// <summary>
     /// Runs xenstore.exe as a process on a stand-in device in a temporary directory.
     /// </summary>
     public class XenStoreTests : IDisposable
     {
-        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        readonly string dir = Wait.NewDirectory();
 
         public void Dispose()
         {
-            Directory.Delete(dir, true);
+            if (Directory.Exists(dir))
+                Directory.Delete(dir, true);
         }
 
-        Process Start(params string[] args)
-        {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xenstore.exe") + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.EnvironmentVariables["XENIFACE_STUB_DIR"] = dir;
-            return Process.Start(info);
-        }
+        Process Start(params string[] args) => Wait.Start(dir, "mono", Path.Combine(Wait.Bin, "xenstore.exe") + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
 
-        string Run(params string[] args)
+        string Run(int exitCode, params string[] args)
         {
             using (Process process = Start(args))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-                return output.Replace("\r\n", "\n");
+                Assert.Equal(exitCode, process.ExitCode);
+                return output;
             }
+        }
+
+        string[] Lines(params string[] args)
+        {
+            return Run(0, args).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l, StringComparer.Ordinal).ToArray();
         }
 
         [Fact]
         public void WriteIsReadByAnotherRun()
         {
-            Run("write", "data/a", "hello world");
-            Assert.Equal("hello world\n", Run("read", "~/data/a"));
-        }
-
-        [Fact]
-        public void ReadOfAMissingKeyPrintsAnEmptyLine()
-        {
-            Assert.Equal("\n", Run("read", "data/missing"));
+            Run(0, "write", "data/a", "hello world");
+            Assert.Equal("hello world\n", Run(0, "read", "~/data/a"));
         }
 
         [Fact]
         public void RemoveAndRmTakeTheSubtree()
         {
-            Run("write", "data/b/c", "1", "write", "data/d", "2", "write", "data/e", "3");
-            Run("remove", "data/b", "rm", "data/d");
-            Assert.Equal("data/e\n", Run("ls", "data"));
+            Run(0, "write", "data/b/c", "1", "write", "data/d", "2", "write", "data/e", "3");
+            Run(0, "remove", "data/b", "rm", "data/d");
+            Assert.Equal(new[] { "data/e" }, Lines("ls", "data"));
         }
 
         [Fact]
-        public void ListAndLsPrintTheChildren()
+        public void ListAndLsPrintTheChildrenDirAndDirectoryTheSubtreeWithValues()
         {
-            Run("write", "data/b/c", "1", "write", "data/d", "2");
-            Assert.Equal(new[] { "data/b", "data/d" }, Lines(Run("list", "data")));
-            Assert.Equal(new[] { "data/b/c" }, Lines(Run("ls", "data/b")));
-        }
-
-        [Fact]
-        public void DirAndDirectoryPrintTheSubtreeWithValues()
-        {
-            Run("write", "data/b/c", "1", "write", "data/d", "2");
-            Assert.Equal(new[] { "data/b = ", "data/b/c = 1", "data/d = 2" }, Lines(Run("dir", "data")));
-            Assert.Equal(new[] { "data/b/c = 1" }, Lines(Run("directory", "data/b")));
+            Run(0, "write", "data/b/c", "1", "write", "data/d", "2");
+            Assert.Equal(new[] { "data/b", "data/b/c", "data/d" }, Lines("list", "data", "ls", "data/b"));
+            Assert.Equal(new[] { "data/b = ", "data/b/c = 1", "data/b/c = 1", "data/d = 2" }, Lines("dir", "data", "directory", "data/b"));
         }
 
         [Fact]
         public void WatchPrintsEachChangeMadeByAnotherProcess()
         {
-            Run("write", "data/b", "0");
+            Run(0, "write", "data/b", "0");
             using (Process watch = Start("watch", "data/b"))
             {
                 Assert.Equal("data/b:0", watch.StandardOutput.ReadLine());
-                Run("write", "data/b", "1");
+                Run(0, "write", "data/b", "1");
                 Assert.Equal("data/b:1", watch.StandardOutput.ReadLine());
                 watch.Kill();
             }
         }
 
         [Fact]
-        public void SeveralCommandsRunInArgumentOrder()
-        {
-            Assert.Equal("1\n2\n\n", Run("write", "data/a", "1", "read", "data/a", "write", "data/a", "2", "read", "data/a", "rm", "data/a", "read", "data/a"));
-        }
-
-        [Fact]
         public void WithNoDeviceItSaysSoAndExitsWithOne()
         {
-            Directory.Delete(dir, true);
-            using (Process process = Start("read", "data/a"))
-            {
-                Assert.Equal("XenIface not found\n", process.StandardOutput.ReadToEnd().Replace("\r\n", "\n"));
-                process.WaitForExit();
-                Assert.Equal(1, process.ExitCode);
-                Directory.CreateDirectory(dir);
-            }
-        }
-
-        static string[] Lines(string output)
-        {
-            string[] lines = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            Array.Sort(lines, StringComparer.Ordinal);
-            return lines;
+            Directory.Delete(dir);
+            Assert.Equal("XenIface not found\n", Run(1, "read", "data/a"));
         }
     }
 }

@@ -4,8 +4,7 @@ using Microsoft.VisualBasic.Devices;
 namespace XenGuestLib
 {
     /// <summary>
-    /// Reports total and free memory in KiB. Free memory is rewritten only when it moved by more
-    /// than 1024 KiB, and this feature never asks for a kick.
+    /// Reports memory in KiB, free memory once it moved by over 1024 KiB; never asks for a kick.
     /// </summary>
     public class FeatureMemoryInfo : Feature
     {
@@ -20,12 +19,10 @@ namespace XenGuestLib
         {
             ComputerInfo info = new ComputerInfo();
             ulong now = info.AvailablePhysicalMemory / 1024;
-            Set("data/meminfo_total", (info.TotalPhysicalMemory / 1024).ToString(), force);
             if (force || Math.Abs((long)now - (long)free) > 1024)
-            {
                 free = now;
-                Store.Write("data/meminfo_free", now.ToString());
-            }
+            Set("data/meminfo_total", (info.TotalPhysicalMemory / 1024).ToString(), force);
+            Set("data/meminfo_free", free.ToString(), force);
             return false;
         }
     }

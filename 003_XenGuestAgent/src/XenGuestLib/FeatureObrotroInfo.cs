@@ -3,8 +3,7 @@ using Microsoft.Win32;
 namespace XenGuestLib
 {
     /// <summary>
-    /// Reports whether the virtual desktop agent is configured with its controllers, and its
-    /// ProductInstalled value when it has one.
+    /// Reports whether the virtual desktop agent has its controllers, and what it installed.
     /// </summary>
     public class FeatureObrotroInfo : Feature
     {
@@ -23,6 +22,23 @@ namespace XenGuestLib
                     changed |= Set("data/xd/product_installed", installed.ToString(), force);
                 return changed;
             }
+        }
+    }
+
+    /// <summary>
+    /// Reports the number of published-application sessions, 0 when none are recorded.
+    /// </summary>
+    public class FeatureXenAppSessionInfo : Feature
+    {
+        public FeatureXenAppSessionInfo(XenStore store)
+            : base(store)
+        {
+        }
+
+        protected override bool Refresh(bool force)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\Ica\Session\CtxSessions"))
+                return Set("data/xenapp_session_count", (key?.ValueCount ?? 0).ToString(), force);
         }
     }
 }

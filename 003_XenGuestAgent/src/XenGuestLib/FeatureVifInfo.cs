@@ -6,8 +6,7 @@ using System.Net.Sockets;
 namespace XenGuestLib
 {
     /// <summary>
-    /// For each device/vif/N that has a mac, reports the addresses of the NIC with that MAC under
-    /// attr/vif/N/ipv4/I and attr/vif/N/ipv6/I.
+    /// Reports the addresses of the NIC with each VIF's MAC.
     /// </summary>
     public class FeatureVifInfo : Feature
     {
@@ -26,9 +25,6 @@ namespace XenGuestLib
             this.attributes = attributes;
         }
 
-        /// <summary>
-        /// The NIC whose MAC is mac, written with or without ":" or "-", else null.
-        /// </summary>
         internal static NetworkInterface FindNic(string mac)
         {
             string wanted = mac?.Replace(":", "").Replace("-", "");
@@ -55,9 +51,6 @@ namespace XenGuestLib
         }
     }
 
-    /// <summary>
-    /// FeatureVifInfo for the SR-IOV virtual functions.
-    /// </summary>
     public class FeatureSriovInfo : FeatureVifInfo
     {
         public FeatureSriovInfo(XenStore store)

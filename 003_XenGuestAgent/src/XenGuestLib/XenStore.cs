@@ -5,9 +5,7 @@ using XenIfaceLib;
 namespace XenGuestLib
 {
     /// <summary>
-    /// The store on whichever device is attached; with none, reads give null and other calls do
-    /// nothing. Its thread runs the watches registered with it and raises Resumed when the
-    /// device's suspend count changes.
+    /// The store on the attached device, if any; its thread runs the watches and raises Resumed.
     /// </summary>
     public class XenStore
     {
@@ -46,10 +44,7 @@ namespace XenGuestLib
             thread?.Join();
         }
 
-        public string Read(string name)
-        {
-            return device?.Read(name);
-        }
+        public string Read(string name) => device?.Read(name);
 
         public void Write(string name, string value)
         {
@@ -60,24 +55,14 @@ namespace XenGuestLib
             written = true;
         }
 
-        public void Remove(string name)
-        {
-            device?.Remove(name);
-        }
+        public void Remove(string name) => device?.Remove(name);
 
-        public string[] List(string name)
-        {
-            return device?.List(name) ?? new string[0];
-        }
+        public string[] List(string name) => device?.List(name) ?? new string[0];
 
-        public void Watch(string name, EventHandler<XenIfaceWatchEventArgs> handler)
-        {
-            watches.Add(new XenIfaceWatch(name, handler));
-        }
+        public void Watch(string name, EventHandler<XenIfaceWatchEventArgs> handler) => watches.Add(new XenIfaceWatch(name, handler));
 
         /// <summary>
-        /// Tells the host that values changed: when forced, or after a write through this store
-        /// since the last kick.
+        /// Tells the host of changes when forced or after a write since the last kick.
         /// </summary>
         public void Kick(bool force)
         {
@@ -93,10 +78,9 @@ namespace XenGuestLib
         {
             while (running)
             {
-                // Returns after a second with no event, so the suspend count is checked.
                 watches.WatchThread();
                 XenIfaceDevice current = device;
-                if (current == null || current.SuspendCount == suspendCount)
+                if (!running || current == null || current.SuspendCount == suspendCount)
                     continue;
                 suspendCount = current.SuspendCount;
                 Resumed?.Invoke(this, EventArgs.Empty);

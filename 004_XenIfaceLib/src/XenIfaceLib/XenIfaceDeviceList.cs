@@ -5,22 +5,17 @@ using System.Runtime.InteropServices;
 namespace XenIfaceLib
 {
     /// <summary>
-    /// The present store interface devices. Enumerate finds them; after Register, the device
-    /// events passed to DeviceEvent add arriving devices and drop removed ones.
+    /// The present store interface devices, kept current by the device events.
     /// </summary>
     public class XenIfaceDeviceList : IDisposable
     {
         private static Guid InterfaceGuid = new Guid("b2cfb085-aa5e-47e1-8bf7-9793f3154565");
 
         private readonly List<XenIfaceDevice> devices = new List<XenIfaceDevice>();
-        private bool registered;
         private nint recipient;
         private uint recipientFlags;
         private nint notify;
 
-        /// <summary>
-        /// When set, each device found is opened, and one that cannot be opened is skipped.
-        /// </summary>
         public bool OpenDevice { get; set; }
 
         public object First
@@ -34,97 +29,70 @@ namespace XenIfaceLib
         public void Enumerate()
         {
             nint set = SetupApi.SetupDiGetClassDevs(ref InterfaceGuid, 0, 0, SetupApi.DigcfPresent | SetupApi.DigcfDeviceInterface);
-            if (set == Kernel32.InvalidHandleValue)
-                return;
-
-            try
+            SetupApi.SpDeviceInterfaceData data = new SetupApi.SpDeviceInterfaceData();
+            data.Size = (uint)Marshal.SizeOf(data);
+            for (uint i = 0; SetupApi.SetupDiEnumDeviceInterfaces(set, 0, ref InterfaceGuid, i, ref data); i++)
             {
-                SetupApi.SpDeviceInterfaceData data = new SetupApi.SpDeviceInterfaceData();
-                data.Size = (uint)Marshal.SizeOf(data);
-                for (uint i = 0; SetupApi.SetupDiEnumDeviceInterfaces(set, 0, ref InterfaceGuid, i, ref data); i++)
-                {
-                    SetupApi.SpDeviceInterfaceDetailData detail = new SetupApi.SpDeviceInterfaceDetailData();
-                    detail.Size = IntPtr.Size == 8 ? 8u : (uint)(4 + Marshal.SystemDefaultCharSize);
-                    if (SetupApi.SetupDiGetDeviceInterfaceDetail(set, ref data, ref detail, (uint)Marshal.SizeOf(detail), 0, 0))
-                        Add(detail.DevicePath);
-                }
+                SetupApi.SpDeviceInterfaceDetailData detail = new SetupApi.SpDeviceInterfaceDetailData();
+                detail.Size = IntPtr.Size == 8 ? 8u : (uint)(4 + Marshal.SystemDefaultCharSize);
+                if (SetupApi.SetupDiGetDeviceInterfaceDetail(set, ref data, ref detail, (uint)Marshal.SizeOf(detail), 0, 0))
+                    Add(detail.DevicePath);
             }
-            finally
-            {
-                SetupApi.SetupDiDestroyDeviceInfoList(set);
-            }
+            SetupApi.SetupDiDestroyDeviceInfoList(set);
         }
 
         /// <summary>
-        /// Asks for the interface class's arrivals, and each opened device's removal, to be sent
-        /// to a window or service handle.
+        /// Has the class's arrivals and each open device's removal sent to the handle.
         /// </summary>
         public void Register(nint handle, bool isService)
         {
             recipient = handle;
             recipientFlags = isService ? User32.DeviceNotifyServiceHandle : User32.DeviceNotifyWindowHandle;
-            registered = true;
-
             User32.DevBroadcastDevInterface filter = new User32.DevBroadcastDevInterface();
             filter.Size = (uint)Marshal.SizeOf(filter);
             filter.DeviceType = User32.DbtDevTypeDeviceInterface;
             filter.ClassGuid = InterfaceGuid;
             notify = RegisterNotification(filter);
-
             lock (devices)
                 devices.ForEach(RegisterHandle);
         }
 
+        /// <summary>
+        /// Stops the class's arrivals; each device's registration ends when it is closed.
+        /// </summary>
         public void Unregister()
         {
-            if (!registered)
-                return;
-            registered = false;
-            User32.UnregisterDeviceNotification(notify);
-            lock (devices)
-            {
-                foreach (XenIfaceDevice device in devices)
-                {
-                    if (device.Notify != 0)
-                        User32.UnregisterDeviceNotification(device.Notify);
-                    device.Notify = 0;
-                }
-            }
+            if (notify != 0)
+                User32.UnregisterDeviceNotification(notify);
+            notify = 0;
         }
 
         /// <summary>
-        /// Handles one WM_DEVICECHANGE or service device event.
+        /// Handles a WM_DEVICECHANGE or service device event.
         /// </summary>
         public void DeviceEvent(uint wParam, IntPtr lParam)
         {
-            if (lParam == IntPtr.Zero)
-                return;
-
-            User32.DevBroadcastHeader header = Marshal.PtrToStructure<User32.DevBroadcastHeader>(lParam);
-            if (wParam == User32.DbtDeviceArrival && header.DeviceType == User32.DbtDevTypeDeviceInterface)
+            uint type = Marshal.PtrToStructure<User32.DevBroadcastHeader>(lParam).DeviceType;
+            if (wParam == User32.DbtDeviceArrival && type == User32.DbtDevTypeDeviceInterface)
             {
                 Add(Marshal.PtrToStringAuto(lParam + (int)Marshal.OffsetOf<User32.DevBroadcastDevInterfaceA>("Name")));
+                return;
             }
-            else if ((wParam == User32.DbtDeviceQueryRemove || wParam == User32.DbtDeviceRemovePending) &&
-                header.DeviceType == User32.DbtDevTypeHandle)
-            {
-                nint handle = Marshal.PtrToStructure<User32.DevBroadcastHandle>(lParam).Handle;
-                XenIfaceDevice device;
-                lock (devices)
-                    device = devices.Find(d => d.Handle == handle);
-                if (device == null)
-                    return;
+            if ((wParam != User32.DbtDeviceQueryRemove && wParam != User32.DbtDeviceRemovePending) || type != User32.DbtDevTypeHandle)
+                return;
 
-                DeviceRemoved?.Invoke(this, new DeviceChangeEventArgs(device));
-                lock (devices)
-                    devices.Remove(device);
-                device.Close();
-            }
+            nint handle = Marshal.PtrToStructure<User32.DevBroadcastHandle>(lParam).Handle;
+            XenIfaceDevice device;
+            lock (devices)
+                device = devices.Find(d => d.Handle == handle);
+            if (device == null)
+                return;
+            DeviceRemoved?.Invoke(this, new DeviceChangeEventArgs(device));
+            lock (devices)
+                devices.Remove(device);
+            device.Close();
         }
 
-        /// <summary>
-        /// Closes and drops every device.
-        /// </summary>
         public void Cleanup()
         {
             lock (devices)
@@ -155,7 +123,7 @@ namespace XenIfaceLib
 
         private void RegisterHandle(XenIfaceDevice device)
         {
-            if (!registered || device.Handle == Kernel32.InvalidHandleValue)
+            if (notify == 0 || device.Handle == Kernel32.InvalidHandleValue)
                 return;
             User32.DevBroadcastHandle filter = new User32.DevBroadcastHandle();
             filter.Size = (uint)Marshal.SizeOf(filter);
@@ -167,15 +135,20 @@ namespace XenIfaceLib
         private nint RegisterNotification<T>(T filter)
         {
             nint buffer = Marshal.AllocHGlobal(Marshal.SizeOf(filter));
-            try
-            {
-                Marshal.StructureToPtr(filter, buffer, false);
-                return User32.RegisterDeviceNotification(recipient, buffer, recipientFlags);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            Marshal.StructureToPtr(filter, buffer, false);
+            nint registration = User32.RegisterDeviceNotification(recipient, buffer, recipientFlags);
+            Marshal.FreeHGlobal(buffer);
+            return registration;
         }
+    }
+
+    /// <summary>
+    /// Carries the device that arrived or is being removed.
+    /// </summary>
+    public class DeviceChangeEventArgs : EventArgs
+    {
+        public object Device { get; private set; }
+
+        public DeviceChangeEventArgs(object device) => Device = device;
     }
 }

@@ -3,8 +3,7 @@ using System;
 namespace XenIfaceLib
 {
     /// <summary>
-    /// A watch on a key and its subtree. Its event is signalled by the device once when the watch
-    /// is added and again on each change; a XenIfaceWatchList then calls the handler.
+    /// A watch on a key's subtree, fired when added and on each change.
     /// </summary>
     public class XenIfaceWatch
     {
@@ -12,10 +11,10 @@ namespace XenIfaceLib
 
         public string Name { get; private set; }
 
-        internal nint Event { get; private set; }
+        internal nint Event { get; } = Kernel32.CreateEvent(0, false, false, null);
 
         /// <summary>
-        /// The device's context for the watch while it is added to a device, else null.
+        /// The device's context while the watch is added to one.
         /// </summary>
         internal byte[] Context { get; set; }
 
@@ -23,12 +22,23 @@ namespace XenIfaceLib
         {
             Name = name;
             this.handler = handler;
-            Event = Kernel32.CreateEvent(0, false, false, null);
         }
 
-        internal void Raise(XenIfaceDevice device)
+        internal void Raise(XenIfaceDevice device) => handler(this, new XenIfaceWatchEventArgs(device, Name));
+    }
+
+    /// <summary>
+    /// Carries the device a watch fired on and the watched key's name.
+    /// </summary>
+    public class XenIfaceWatchEventArgs : EventArgs
+    {
+        public XenIfaceDevice Device { get; private set; }
+        public string Name { get; private set; }
+
+        public XenIfaceWatchEventArgs(XenIfaceDevice device, string name)
         {
-            handler(this, new XenIfaceWatchEventArgs(device, Name));
+            Device = device;
+            Name = name;
         }
     }
 }

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace XenIfaceLib
 {
     /// <summary>
-    /// Watches added on the current device. They stay added across calls of WatchThread and move
-    /// when Device changes.
+    /// Watches added on the current device, kept across calls of WatchThread.
     /// </summary>
     public class XenIfaceWatchList : IDisposable
     {
@@ -13,13 +12,10 @@ namespace XenIfaceLib
         private XenIfaceDevice device;
 
         /// <summary>
-        /// Milliseconds that WatchThread waits for an event; -1 waits forever.
+        /// Milliseconds, -1 for ever.
         /// </summary>
         public int Timeout { get; set; }
 
-        /// <summary>
-        /// When set, WatchThread returns after a wait of Timeout with no event.
-        /// </summary>
         public bool StopOnTimeout { get; set; }
 
         public int Count
@@ -34,29 +30,30 @@ namespace XenIfaceLib
             {
                 lock (watches)
                 {
-                    watches.ForEach(Stop);
+                    foreach (XenIfaceWatch watch in watches)
+                    {
+                        if (watch.Context != null)
+                            device.RemoveWatch(watch.Context);
+                        watch.Context = value?.AddWatch(watch.Name, watch.Event);
+                    }
                     device = value;
-                    watches.ForEach(Start);
                 }
             }
         }
 
-        public XenIfaceWatchList(int timeout)
-        {
-            Timeout = timeout;
-        }
+        public XenIfaceWatchList(int timeout) => Timeout = timeout;
 
         public void Add(XenIfaceWatch watch)
         {
             lock (watches)
             {
                 watches.Add(watch);
-                Start(watch);
+                watch.Context = device?.AddWatch(watch.Name, watch.Event);
             }
         }
 
         /// <summary>
-        /// Blocks, calling each watch's handler when its event is signalled.
+        /// Calls each watch's handler when it fires, until Timeout passes quietly with StopOnTimeout.
         /// </summary>
         public void WatchThread()
         {
@@ -65,19 +62,12 @@ namespace XenIfaceLib
                 XenIfaceWatch[] list;
                 lock (watches)
                     list = watches.ToArray();
-
-                uint result = Kernel32.WaitForMultipleObjects((uint)list.Length,
-                    Array.ConvertAll(list, w => w.Event), false, (uint)Timeout);
+                uint result = Kernel32.WaitForMultipleObjects((uint)list.Length, Array.ConvertAll(list, w => w.Event), false, (uint)Timeout);
                 XenIfaceDevice current = device;
-                if (result < list.Length)
-                {
-                    if (current != null)
-                        list[result].Raise(current);
-                }
-                else if (result != Kernel32.WaitTimeout || StopOnTimeout)
-                {
+                if (result < list.Length && current != null)
+                    list[result].Raise(current);
+                else if (result >= list.Length && (result != Kernel32.WaitTimeout || StopOnTimeout))
                     return;
-                }
             }
         }
 
@@ -86,19 +76,6 @@ namespace XenIfaceLib
             Device = null;
             lock (watches)
                 watches.ForEach(w => Kernel32.CloseHandle(w.Event));
-        }
-
-        private void Start(XenIfaceWatch watch)
-        {
-            if (device != null)
-                watch.Context = device.AddWatch(watch.Name, watch.Event);
-        }
-
-        private void Stop(XenIfaceWatch watch)
-        {
-            if (device != null && watch.Context != null)
-                device.RemoveWatch(watch.Context);
-            watch.Context = null;
         }
     }
 }

@@ -3,8 +3,30 @@ using Microsoft.Win32;
 namespace XenGuestLib
 {
     /// <summary>
-    /// Keeps data/ts saying whether remote desktop is allowed, rewriting it when it is missing or
-    /// wrong.
+    /// On control/ts = 1 allows remote desktop, on 0 denies it, and data/ts follows.
+    /// </summary>
+    public class FeatureTerminalServices : Feature
+    {
+        public FeatureTerminalServices(XenStore store)
+            : base(store, "control/feature-ts", "control/ts")
+        {
+        }
+
+        protected override void OnRequest()
+        {
+            string allow = Store.Read("control/ts");
+            if (allow == "0" || allow == "1")
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(FeatureTerminalServicesReset.TerminalServerKey))
+                    key.SetValue("fDenyTSConnections", allow == "1" ? 0 : 1);
+                Store.Write("data/ts", allow);
+            }
+            Store.Remove("control/ts");
+        }
+    }
+
+    /// <summary>
+    /// Keeps data/ts saying whether remote desktop is allowed.
     /// </summary>
     public class FeatureTerminalServicesReset : Feature
     {
@@ -15,9 +37,6 @@ namespace XenGuestLib
         {
         }
 
-        /// <summary>
-        /// "1" when fDenyTSConnections is 0, else "0".
-        /// </summary>
         internal static string Allowed()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
