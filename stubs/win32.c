@@ -123,11 +123,7 @@ static uint64_t tree_hash(const char *path)
 
 static int remove_entry(const char *path, const struct stat *st, int flag, struct FTW *ftw) { return remove(path); }
 
-/*
- * The store's control codes: read 0x800, write 0x801, directory 0x802, remove 0x803, add and
- * remove watch 0x805 and 0x806, suspend count 0x830, wall clock 0x840 and log 0x84F. Keys that
- * begin with "/" are absolute, others relative to the VM's home.
- */
+/* The device's control codes. Keys that begin with "/" are absolute, others relative to the VM's home. */
 int DeviceIoControl(intptr_t handle, uint32_t code, char *in, uint32_t in_size, char *out, uint32_t size,
                     uint32_t *returned, void *overlapped)
 {
@@ -281,10 +277,9 @@ static void *deliver(void *argument)
 }
 
 /*
- * Sends the service handler the device events that Windows would: query-remove (0x8001) of each
- * registered handle when the "unplugged" marker is created, arrival (0x8000) of the interface
- * when it is removed. Each goes on a thread of its own that then ends, so that the runtime that
- * the handler runs in need not wait for it when it exits.
+ * Sends the service handler query-remove (0x8001) of each registered handle when the "unplugged"
+ * marker is created, arrival (0x8000) of the interface when it is removed; each on a thread that
+ * then ends, so that the handler's runtime need not wait for it on exit.
  */
 static void *watch_marker(void *unused)
 {

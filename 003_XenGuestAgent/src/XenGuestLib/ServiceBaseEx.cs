@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Reflection;
 using System.ServiceProcess;
 
@@ -22,8 +21,7 @@ namespace XenGuestLib
             if (method != null)
                 baseHandler = (Advapi32.HandlerEx)Delegate.CreateDelegate(typeof(Advapi32.HandlerEx), this, method, false);
             handler = OnControl;
-            if (Advapi32.RegisterServiceCtrlHandlerEx(ServiceName, handler, 0) == 0)
-                Trace.WriteLine("RegisterServiceCtrlHandlerEx failed");
+            Advapi32.RegisterServiceCtrlHandlerEx(ServiceName, handler, 0);
         }
 
         protected virtual void OnDeviceEvent(Int32 wParam, IntPtr lParam)

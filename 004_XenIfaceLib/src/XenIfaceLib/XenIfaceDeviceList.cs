@@ -57,9 +57,6 @@ namespace XenIfaceLib
                 devices.ForEach(RegisterHandle);
         }
 
-        /// <summary>
-        /// Stops the class's arrivals; each device's registration ends when it is closed.
-        /// </summary>
         public void Unregister()
         {
             if (notify != 0)

@@ -13,9 +13,6 @@ namespace XenIfaceLib
 
         internal nint Event { get; } = Kernel32.CreateEvent(0, false, false, null);
 
-        /// <summary>
-        /// The device's context while the watch is added to one.
-        /// </summary>
         internal byte[] Context { get; set; }
 
         public XenIfaceWatch(string name, EventHandler<XenIfaceWatchEventArgs> handler)
