@@ -1,12 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
-using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 using XenGuestLib;
@@ -15,9 +15,6 @@ using Xunit;
 
 namespace XenTools.Tests
 {
-    /// <summary>
-    /// Every feature added to one running store on a stand-in device, with the adverts written.
-    /// </summary>
     public class Guest : IDisposable
     {
         public readonly string Dir = Wait.NewDirectory();
@@ -69,7 +66,7 @@ namespace XenTools.Tests
         internal static readonly string Mac = string.Join(":", Nic.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2")));
 
         [Fact]
-        public void RegistryBackedFeaturesFollowTheirValues()
+        public void RegistryBackedFeaturesFollowTheirValuesAndOnlyAChangeIsKicked()
         {
             Registry.SetValue(Machine + @"SOFTWARE\Obrotro\Ica\Session\CtxSessions", "a", 1);
             Registry.SetValue(Machine + @"SOFTWARE\Obrotro\VirtualDesktopAgent", "ListOfDDCs", "ddc");
@@ -82,68 +79,31 @@ namespace XenTools.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro");
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\GalviTo");
             Registry.SetValue(TerminalServer, "fDenyTSConnections", 1);
-            store.Write("data/ts", "wrong");
-            Feature.RefreshAll(false);
-            Assert.Equal(new[] { "0", "0", "0", "0" }, Read("data/", "xenapp_session_count", "xd/present", "reboot_required", "ts"));
-        }
-
-        [Fact]
-        public void RefreshAllIsTrueAfterAChangeAndFalseWhenNothingChanged()
-        {
-            // Other processes may move a volume's free space between two refreshes.
-            Assert.Contains(false, Enumerable.Range(0, 5).Select(i => Feature.RefreshAll(false)));
-            store.Remove("data/ts");
-            Assert.True(Feature.RefreshAll(false));
-        }
-
-        [Fact]
-        public void KickWritesOnlyWhenForcedOrAfterAWrite()
-        {
-            store.Kick(false);
+            store.Kick(true);
             store.Remove("data/updated");
             store.Kick(false);
             Assert.Null(store.Read("data/updated"));
-            store.Kick(true);
             int count = int.Parse(store.Read("data/update_cnt"));
-            store.Write("data/x", "1");
+            Assert.True(Feature.RefreshAll(false));
             store.Kick(false);
-            Assert.Equal(new[] { "1", (count + 1).ToString() }, Read("data/", "updated", "update_cnt"));
-        }
-
-        class Requested : Feature
-        {
-            public int Count;
-
-            public Requested(XenStore store)
-                : base(store, null, "control/test")
-            {
-            }
-
-            protected override void OnRequest() => Count++;
+            Assert.Equal(new[] { "0", "0", "0", "0", "1", (count + 1).ToString() },
+                Read("data/", "xenapp_session_count", "xd/present", "reboot_required", "ts", "updated", "update_cnt"));
+            // Other processes may move a volume's free space between two refreshes.
+            Assert.Contains(false, Enumerable.Range(0, 5).Select(i => Feature.RefreshAll(false)));
         }
 
         [Fact]
-        public void AControlWatchReachesItsFeatureOnlyWhileTheKeyExists()
+        public void SetComputerNameAnswersEachOutcomeOnce()
         {
-            Requested feature = new Requested(store);
-            Thread.Sleep(1500);
-            Request("control/test", "1", "control/test", "1");
-            Assert.True(Wait.For(() => feature.Count == 1));
-            store.Remove("control/test");
-            Thread.Sleep(1500);
-            Assert.Equal(1, feature.Count);
-        }
-
-        [Fact]
-        public void SetComputerNameAnswersEachOutcome()
-        {
-            foreach (var (name, state) in new[] { ("guest-new", "SucceededNeedsReboot"), (Environment.MachineName, "NoChange"), ("", "Failed") })
+            foreach (var (name, state) in new[] { ("", "Failed"), (Environment.MachineName, "NoChange"), ("guest-new", "SucceededNeedsReboot") })
             {
                 store.Write("control/setcomputername/name", name);
                 Request("control/setcomputername/action", "set", "control/setcomputername/action", null);
                 Assert.Equal(state, store.Read("control/setcomputername/state"));
             }
-            Assert.Equal("guest-new", Host("computername"));
+            // The request's removal fires its watch again, which must not act without the key.
+            Thread.Sleep(1500);
+            Assert.Equal(new[] { "SucceededNeedsReboot", "guest-new" }, new[] { store.Read("control/setcomputername/state"), Host("computername") });
         }
 
         [Fact]
@@ -190,24 +150,18 @@ namespace XenTools.Tests
         [Fact]
         public void UpdateCheckNotifiesOfANewerVersionOnly()
         {
-            string url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
-            HttpListener server = new HttpListener { Prefixes = { url } };
-            server.Start();
+            string file = Path.Combine(dir, "update.json");
             StringWriter log = new StringWriter();
             Trace.Listeners.Add(new TextWriterTraceListener(log));
-            Registry.SetValue(Machine + @"Software\GalviTo\XenTools\XenGuestAgent", "UpdaterURL", url);
-            foreach (string version in new[] { "99.0.0.0", "1.0.0.0" })
+            Registry.SetValue(Machine + @"Software\GalviTo\XenTools\XenGuestAgent", "UpdaterURL", new Uri(file).AbsoluteUri);
+            foreach (string version in new[] { "1.0.0.0", "99.0.0.0" })
             {
-                store.Write("/guest_agent_features/Guest_agent_auto_update/parameters/enabled", version);
+                File.WriteAllText(file, "{\"version\": \"" + version + "\", \"url\": \"http://updates.test/\"}");
+                store.Write("/guest_agent_features/Guest_agent_auto_update/parameters/enabled", "0");
                 Thread.Sleep(300);
                 store.Write("/guest_agent_features/Guest_agent_auto_update/parameters/enabled", "1");
-                HttpListenerResponse response = server.GetContext().Response;
-                byte[] body = Encoding.UTF8.GetBytes("{\"version\": \"" + version + "\", \"url\": \"http://updates.test/\"}");
-                response.OutputStream.Write(body, 0, body.Length);
-                response.Close();
                 Thread.Sleep(1000);
             }
-            server.Stop();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\GalviTo");
             Assert.Contains("GalviTo VM Tools AutoUpdate: A newer version of XenTools has been found 99.0.0.0Please download from http://updates.test/", log.ToString());
             Assert.DoesNotContain("1.0.0.0", log.ToString());
@@ -233,9 +187,6 @@ namespace XenTools.Tests
         }
     }
 
-    /// <summary>
-    /// XenGuestAgent.exe under mono-service on a stand-in device, started again when found stopped.
-    /// </summary>
     public class Agent : IDisposable
     {
         public readonly string Dir = Wait.NewDirectory();
@@ -318,6 +269,20 @@ namespace XenTools.Tests
             agent.Device.Remove("control/feature-ts");
             File.WriteAllText(StubFile("suspend"), (agent.Device.SuspendCount + 1).ToString());
             Assert.True(Wait.For(() => Read("control/feature-ts") == "1" && File.Exists(StubFile("host/systemtime"))));
+        }
+
+        [Fact]
+        public void RelaysTheClipboardBetweenTheStoreAndTheClientsPipe()
+        {
+            using (NamedPipeClientStream pipe = new NamedPipeClientStream("XenSvc"))
+            {
+                pipe.Connect(10000);
+                new BinaryWriter(pipe).Write("from\nguest");
+                agent.Device.Write("data/set_clipboard", "from host");
+                Task<string> text = Task.Run(() => new BinaryReader(pipe).ReadString());
+                Assert.True(Wait.For(() => Read("data/report_clipboard") == "from\nguest" && text.IsCompleted));
+                Assert.Equal("from host", text.Result);
+            }
         }
 
         [Fact]

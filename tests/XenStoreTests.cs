@@ -15,9 +15,6 @@ namespace XenTools.Tests
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string StubPrograms = Path.GetFullPath(Path.Combine(Bin, "../stubs/bin"));
 
-        /// <summary>
-        /// Waits up to ten seconds for the condition.
-        /// </summary>
         public static bool For(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -28,9 +25,6 @@ namespace XenTools.Tests
 
         public static string NewDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
-        /// <summary>
-        /// Opens the stand-in device in dir, which this process then uses.
-        /// </summary>
         public static XenIfaceDevice OpenDevice(string dir)
         {
             Environment.SetEnvironmentVariable("XENIFACE_STUB_DIR", dir);
@@ -39,9 +33,6 @@ namespace XenTools.Tests
             return (XenIfaceDevice)devices.First;
         }
 
-        /// <summary>
-        /// Starts a program on the stand-in device in dir, with the stand-in programs first on PATH.
-        /// </summary>
         public static Process Start(string dir, string program, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
@@ -51,9 +42,6 @@ namespace XenTools.Tests
         }
     }
 
-    /// <summary>
-    /// Runs xenstore.exe as a process on a stand-in device in a temporary directory.
-    /// </summary>
     public class XenStoreTests : IDisposable
     {
         readonly string dir = Wait.NewDirectory();
@@ -77,10 +65,7 @@ namespace XenTools.Tests
             }
         }
 
-        string[] Lines(params string[] args)
-        {
-            return Run(0, args).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l, StringComparer.Ordinal).ToArray();
-        }
+        string[] Lines(params string[] args) => Run(0, args).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l, StringComparer.Ordinal).ToArray();
 
         [Fact]
         public void WriteIsReadByAnotherRun()
