@@ -23,7 +23,6 @@ namespace XenGuestLib
         public ClipboardManager(XenStore store)
         {
             this.store = store;
-            store.Watch("data/set_clipboard", (sender, args) => Send());
         }
 
         public void Run()
@@ -31,7 +30,10 @@ namespace XenGuestLib
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(XenTools.XenVersions.BaseRegKey + XenTools.XenVersions.XenGuestAgentSubKey))
                 disabled = Convert.ToInt32(key?.GetValue(XenTools.XenVersions.DisableClipboardValName) ?? 0) != 0;
             if (!disabled)
+            {
+                store.Watch("data/set_clipboard", (sender, args) => Send());
                 new Thread(Relay) { IsBackground = true }.Start();
+            }
             Start(Kernel32.WTSGetActiveConsoleSessionId());
         }
 

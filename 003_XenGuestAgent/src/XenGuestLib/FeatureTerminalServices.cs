@@ -37,15 +37,11 @@ namespace XenGuestLib
         {
         }
 
-        internal static string Allowed()
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
-                return 0.Equals(key?.GetValue("fDenyTSConnections")) ? "1" : "0";
-        }
-
         protected override bool Refresh(bool force)
         {
-            string allowed = Allowed();
+            string allowed;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
+                allowed = 0.Equals(key?.GetValue("fDenyTSConnections")) ? "1" : "0";
             if (!force && Store.Read("data/ts") == allowed)
                 return false;
             Store.Write("data/ts", allowed);
