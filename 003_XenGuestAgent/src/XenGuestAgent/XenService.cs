@@ -108,8 +108,7 @@ namespace XenGuestAgent
         public XenService()
         {
             try {
-                // If this fails, logger stays null, and the device handlers that later set
-                // logger.Device will throw into their own catch blocks.
+                // If this fails, logger stays null, and the device handlers skip it.
                 logger = new TimeDateTraceListener("guest");
                 Trace.Listeners.Add(logger);
                 Trace.WriteLine("XenGuestAgent logging initialized");
@@ -244,7 +243,8 @@ namespace XenGuestAgent
 
                 // The logger and the store switch to the new device together, so host logging and
                 // reporting always target the same device.
-                logger.Device = xifd;
+                if (logger != null)
+                    logger.Device = xifd;
                 xenstore.Device = xifd;
 
                 // Advertise how we want to communicate
@@ -279,7 +279,8 @@ namespace XenGuestAgent
 
                 Feature.Unadvertise();
 
-                logger.Device = null;
+                if (logger != null)
+                    logger.Device = null;
                 xenstore.Device = null;
             }
             catch (Exception e)
