@@ -33,7 +33,7 @@ namespace XenIfaceLib
         /// goes away.
         /// </summary>
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern nint RegisterDeviceNotification(nint IntPtr, nint NotificationFilter, uint Flags);
+        internal static extern nint RegisterDeviceNotification(nint Recipient, nint NotificationFilter, uint Flags);
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern uint UnregisterDeviceNotification(nint hHandle);
