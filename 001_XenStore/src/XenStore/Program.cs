@@ -20,11 +20,8 @@ namespace XenStore
                 // Enumerate the devices
                 dlist.Enumerate();
  
-                // Get the first device in the list
-                object deviceObject = dlist.First;
-
-                // Convert the returned object into a concrete device
-                XenIfaceDevice device = deviceObject as XenIfaceDevice;
+                // Get the first device in the list as a concrete device
+                XenIfaceDevice device = dlist.First as XenIfaceDevice;
 
                 if (device == null)
                 {
